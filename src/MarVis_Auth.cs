@@ -289,7 +289,7 @@ namespace MarVis_Auth
                     // zero, so GetImage then passes an empty buffer.
                     intTemplateLen = StDeviceInfo.Width * StDeviceInfo.Height + 5000;
                     intImageLen = StDeviceInfo.Width * StDeviceInfo.Height + 20000;
-
+                    deviceInfo = StDeviceInfo;
                 }
 
             }
