@@ -413,7 +413,7 @@ int MARVIS_Auth_MatchIrisData(const unsigned char *gallery, const unsigned char 
 int MARVIS_Auth_EnableLogs(int level, const char *folder)
 {
     struct stat s;
-    if (!folder || stat(folder, &s) || !S_ISDIR(s.st_mode) || level < 0 || level > 1) RETURN(E_PARAM);
+    if (!folder || stat(folder, &s) || !S_ISDIR(s.st_mode)) RETURN(E_PARAM);
     pthread_mutex_lock(&lock);
     if (level) snprintf(log_path, sizeof log_path, "%s/MarVis_Auth_Core.log", folder);
     else log_path[0] = 0;
