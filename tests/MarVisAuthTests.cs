@@ -19,6 +19,7 @@ namespace MarVis_Auth.Tests
         const int Width = 160, Height = 120;
         static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Camera = Path.Combine(Folder, "camera.bmp");
+        static readonly string LibraryLog = Path.Combine(Folder, "MarVis_Auth_CSharp_Log");
         static readonly string[] NativeFiles = { "Marvis_Auth_Core.dll", "mIRISEngine.dll", "Onnx_SSD.dll", "onnxruntime.dll" };
         static readonly BlockingCollection<string> DeviceEvents = new BlockingCollection<string>();
         static readonly MarVisAuth Auth = Create();
@@ -26,7 +27,7 @@ namespace MarVis_Auth.Tests
         static MarVisAuth Create()
         {
             foreach (string name in NativeFiles) File.Delete(Path.Combine(Folder, name));
-            if (Directory.Exists(Path.Combine(Folder, "MarVis_Auth_CSharp_Log"))) Directory.Delete(Path.Combine(Folder, "MarVis_Auth_CSharp_Log"), true);
+            if (Directory.Exists(LibraryLog)) Directory.Delete(LibraryLog, true);
             Environment.SetEnvironmentVariable("MARVIS_STUB_IMAGE", Camera);
             MarVisAuth auth = new MarVisAuth();
             // Handled from the start, as the host must: unhandled events keep a thread waiting.
@@ -80,7 +81,7 @@ namespace MarVis_Auth.Tests
         public void LoadWritesTheNativeFilesBesideTheProgram()
         {
             foreach (string name in NativeFiles) Assert.True(File.Exists(Path.Combine(Folder, name)), name);
-            Assert.False(Directory.Exists(Path.Combine(Folder, "MarVis_Auth_CSharp_Log")));
+            Assert.False(Directory.Exists(LibraryLog));
         }
 
         [Fact]
