@@ -45,8 +45,8 @@ typedef struct { unsigned char *bmp, *gray; int len, w, h; MARVIS_IMAGE_QUALITY 
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t capture_ended = PTHREAD_COND_INITIALIZER;
-static int initialised, capturing, capture_async, stop_requested, thread_running, watcher_started;
-static pthread_t capture_thread;
+static int initialised, capturing, capture_async, stop_requested, thread_running, watcher_started, watcher_stopping;
+static pthread_t capture_thread, watcher;
 static FRAME kept;
 static DETECTION_CALLBACK detection;
 static char log_path[4096];
@@ -446,6 +446,10 @@ static void *watch_device(void *arg)
 {
     int connected = 0;
     for (;;) {
+        pthread_mutex_lock(&lock);
+        int stopping = watcher_stopping;
+        pthread_mutex_unlock(&lock);
+        if (stopping) break;
         int present = device_present();
         if (present != connected) {
             DETECTION_JOB *job = malloc(sizeof *job);
@@ -470,7 +474,16 @@ int MARVIS_Auth_RegisterDetectionCallback(DETECTION_CALLBACK callback)
     int start = !watcher_started;
     watcher_started = 1;
     pthread_mutex_unlock(&lock);
-    pthread_t t;
-    if (start && !pthread_create(&t, NULL, watch_device, NULL)) pthread_detach(t);
+    if (start && pthread_create(&watcher, NULL, watch_device, NULL)) watcher_started = 0;
     return 0;
+}
+
+/* Runs when the library is unloaded, before its code is unmapped: the watcher ends first. */
+__attribute__((destructor)) static void stop_watcher(void)
+{
+    pthread_mutex_lock(&lock);
+    int started = watcher_started;
+    watcher_stopping = 1;
+    pthread_mutex_unlock(&lock);
+    if (started) pthread_join(watcher, NULL);
 }
