@@ -31,7 +31,7 @@ namespace MarVis_Auth.Example
 
             string version;
             Report("GetSDKVersion", auth.GetSDKVersion(out version));
-            Console.WriteLine("Version: " + version.TrimEnd('\0'));
+            Console.WriteLine("Version: " + version);
             List<string> supported = new List<string>();
             Report("GetSupportedDevices", auth.GetSupportedDevices(supported));
             Console.WriteLine("Supported: " + string.Join(", ", supported));

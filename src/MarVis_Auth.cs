@@ -229,8 +229,7 @@ namespace MarVis_Auth
         public int GetSDKVersion(out string Ver)
         {
             int errorCode = -1;
-            // The version is decoded from all 20 bytes, so any trailing NUL bytes stay in the
-            // returned string.
+            // The version is decoded from all 20 bytes, and the NUL padding after it is trimmed.
             byte[] ver = new byte[20];
             try
             {
@@ -238,7 +237,7 @@ namespace MarVis_Auth
 
                 if (errorCode == 0)
                 {
-                    Ver = Encoding.Default.GetString(ver);
+                    Ver = Encoding.Default.GetString(ver).TrimEnd('\0');
                 }
                 else
                 {
@@ -667,9 +666,7 @@ namespace MarVis_Auth
                 ResourceManager resourceManager = new ResourceManager("MarVis_Auth.NativeResources", assembly);
                 try
                 {
-                    // A missing resource is swallowed by the empty catch below, leaving
-                    // IRMModelBytes null, so IRMModelBytes.Length then throws and the method ends
-                    // in the outer catch with a rethrown exception.
+                    // A missing resource is passed on to the outer catch, which logs and rethrows it.
                     IRMModelBytes = (byte[])resourceManager.GetObject(IRMModelName);
 
                     if (IRMModelBytes == null)
@@ -679,6 +676,7 @@ namespace MarVis_Auth
                 }
                 catch (Exception )
                 {
+                    throw;
                 }
                 finally
                 {
@@ -777,12 +775,9 @@ namespace MarVis_Auth
                             // that copy.
                             Marshal.Copy(ImageData.BitmapImage, bytesImage, 0, ImageData.BitmapImageLen);
 
-                            using (var ms = new MemoryStream(bytesImage))
-                            {
-                                // The Bitmap is created inside the using block that disposes its
-                                // stream; it is exposed to handlers through CaptureData.
-                                objCaptureData._AutoCaptureBitmap = new Bitmap(ms);
-                            }
+                            // The stream is left open: GDI+ reads from it for the Bitmap's whole
+                            // life, and the Bitmap is exposed to handlers through CaptureData.
+                            objCaptureData._AutoCaptureBitmap = new Bitmap(new MemoryStream(bytesImage));
 
                             objCaptureData._Quality = QltyInfo.Quality;
                             objCaptureData._X = QltyInfo.X;
@@ -791,6 +786,7 @@ namespace MarVis_Auth
                         }
                         catch
                         {
+                            objCaptureData._ErrorCode = -1;
                         }
                         finally
                         {
@@ -811,8 +807,8 @@ namespace MarVis_Auth
             }
             catch (Exception ex)
             {
+                // Logged, not rethrown: an exception must not unwind through the native caller.
                 WriteLog("MarVis_Auth.p_CapturePreviwCallback: " + ex.ToString());
-                throw new Exception(ex.ToString());
             }
             finally
             {
@@ -849,17 +845,14 @@ namespace MarVis_Auth
                         {
                             Marshal.Copy(ImageData.BitmapImage, bytesImage, 0, ImageData.BitmapImageLen);
 
-                            using (var ms = new MemoryStream(bytesImage))
-                            {
-                                ObjCaptureData._AutoCaptureBitmap = new Bitmap(ms);
-                            }
+                            ObjCaptureData._AutoCaptureBitmap = new Bitmap(new MemoryStream(bytesImage));
 
                             ObjCaptureData._Quality = QltyInfo.Quality;
                             ObjCaptureData._X = QltyInfo.X;
                             ObjCaptureData._Y = QltyInfo.Y;
                             ObjCaptureData._R = QltyInfo.R;
                         }
-                        catch { }
+                        catch { ObjCaptureData._ErrorCode = -1; }
                         finally
                         {
                             bytesImage = null;
@@ -878,8 +871,8 @@ namespace MarVis_Auth
             }
             catch (Exception ex)
             {
+                // Logged, not rethrown: an exception must not unwind through the native caller.
                 WriteLog("MarVis_Auth.p_CaptureCompleteCallBack: " + ex.ToString());
-                throw new Exception(ex.ToString());
             }
             finally
             {

@@ -102,7 +102,7 @@ namespace MarVis_Auth.Tests
         public void GetSDKVersionReadsTheNativeVersion()
         {
             Assert.Equal(0, Auth.GetSDKVersion(out string version));
-            Assert.Equal("1.0.0-stub", version.TrimEnd('\0'));
+            Assert.Equal("1.0.0-stub", version);
         }
 
         [Fact]
@@ -172,6 +172,24 @@ namespace MarVis_Auth.Tests
             Assert.Equal(0, data.ErrorCode);
             Assert.Equal(new[] { 100, 80, 60, 12 }, new[] { data.Quality, data.X, data.Y, data.R });
             Assert.Equal(Height, data.AutoCaptureBitmap.Height);
+        }
+
+        [Fact]
+        public void CaptureGoesOnPastAThrowingPreviewHandler()
+        {
+            Open(Eye(80, 60, 12));
+            MarVisAuth.OnPreviewDataHandler handler = data => { throw new InvalidOperationException(); };
+            Auth.OnPreview += handler;
+            try
+            {
+                Assert.Equal(0, StartCaptureAndWait(3000).ErrorCode);
+            }
+            finally
+            {
+                Auth.OnPreview -= handler;
+                // The library logs the handler's exceptions; the load test expects no log.
+                Directory.Delete(LibraryLog, true);
+            }
         }
 
         [Fact]
