@@ -137,7 +137,7 @@ namespace MarVis_Auth
 
         MarVisAuthNative.PREVIEW_CALLBACK CapturePreviewCallBack;
         MarVisAuthNative.CAPTURE_COMPLETE_CALLBACK CaptureCompleteCallBack;
-        MarVisAuthNative.DEVICE_DETECTION DEVICE_DETECTION;
+        MarVisAuthNative.DEVICE_DETECTION DeviceDetectionCallBack;
 
         public delegate void OnPreviewDataHandler(CaptureData ObjCaptureData);
         public delegate void OnCaptureCompletedDataHandler(CaptureData ObjCaptureData);
@@ -149,7 +149,7 @@ namespace MarVis_Auth
         private int MAX_MAIN_IMAGE_SIZE = 308278;
         private int intTemplateLen = 0;
         private int intImageLen = 0;
-        private bool isRunning_CapturePreviwCallback = false;
+        private bool isRunning_CapturePreviewCallback = false;
 
 
         public static string ModelName = "";
@@ -173,9 +173,9 @@ namespace MarVis_Auth
             // because the native library holds on to the function pointers after the call returns;
             // a delegate with no managed reference could be garbage-collected while native code
             // still invokes it.
-            CapturePreviewCallBack = new MarVisAuthNative.PREVIEW_CALLBACK(p_CapturePreviwCallback);
+            CapturePreviewCallBack = new MarVisAuthNative.PREVIEW_CALLBACK(p_CapturePreviewCallback);
             CaptureCompleteCallBack = new MarVisAuthNative.CAPTURE_COMPLETE_CALLBACK(p_CaptureCompleteCallBack);
-            DEVICE_DETECTION = new MarVisAuthNative.DEVICE_DETECTION(p_DEVICE_DETECTION);
+            DeviceDetectionCallBack = new MarVisAuthNative.DEVICE_DETECTION(p_DEVICE_DETECTION);
 
             // Detection is registered from the constructor, so hot-plug notifications can arrive
             // before the host has subscribed to OnDeviceDetection; p_DEVICE_DETECTION waits
@@ -315,10 +315,10 @@ namespace MarVis_Auth
             string retMsg = "";
             try
             {
-                IntPtr szErrorDisciptionPtr = MarVisAuthNative.GetErrDescription(err);
+                IntPtr szErrorDescriptionPtr = MarVisAuthNative.GetErrDescription(err);
                 // The returned pointer is native-owned memory; only a managed copy of the ANSI
                 // text is taken and the pointer is not freed.
-                retMsg = Marshal.PtrToStringAnsi(szErrorDisciptionPtr);
+                retMsg = Marshal.PtrToStringAnsi(szErrorDescriptionPtr);
             }
             catch (Exception ex)
             {
@@ -344,7 +344,7 @@ namespace MarVis_Auth
             int errorCode = -1;
             try
             {
-                errorCode = MarVisAuthNative.RegisterDetectionCallback(DEVICE_DETECTION);
+                errorCode = MarVisAuthNative.RegisterDetectionCallback(DeviceDetectionCallBack);
 
                 if(errorCode!= 0)
                 {
@@ -739,17 +739,17 @@ namespace MarVis_Auth
         /// slow OnPreview handler loses frames instead of stacking them up; the flag is a plain
         /// bool with no lock, so the guard only holds for calls that do not race each other.
         /// </summary>
-        private void p_CapturePreviwCallback(int errorCode, ref MARVIS_IMAGE_QUALITY QltyInfo, ref MARVIS_IMAGE_DATA ImageData)
+        private void p_CapturePreviewCallback(int errorCode, ref MARVIS_IMAGE_QUALITY QltyInfo, ref MARVIS_IMAGE_DATA ImageData)
         {
 
 
             // An early return here raises no OnPreview event for the dropped frame.
-            if (isRunning_CapturePreviwCallback)
+            if (isRunning_CapturePreviewCallback)
             {
                 return;
             }
 
-            isRunning_CapturePreviwCallback = true;
+            isRunning_CapturePreviewCallback = true;
 
             try
             {
@@ -808,13 +808,13 @@ namespace MarVis_Auth
             catch (Exception ex)
             {
                 // Logged, not rethrown: an exception must not unwind through the native caller.
-                WriteLog("MarVis_Auth.p_CapturePreviwCallback: " + ex.ToString());
+                WriteLog("MarVis_Auth.p_CapturePreviewCallback: " + ex.ToString());
             }
             finally
             {
                 // The flag is cleared in finally so an exception from OnPreview does not block
                 // every later frame.
-                isRunning_CapturePreviwCallback = false;
+                isRunning_CapturePreviewCallback = false;
 
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
@@ -897,7 +897,7 @@ namespace MarVis_Auth
         /// </summary>
         private void p_DEVICE_DETECTION(string DeviceName, DEVICE_DETECTION_EVENT dvcStatus)
         {
-            Thread THREAD = new Thread(() =>
+            Thread thread = new Thread(() =>
             {
                 try
                 {
@@ -925,8 +925,8 @@ namespace MarVis_Auth
                     GC.Collect();
                 }
             });
-            THREAD.IsBackground = true;
-            THREAD.Start();
+            thread.IsBackground = true;
+            thread.Start();
         }
         /// <summary>
         /// Polls for a subscriber once per millisecond, so a MilliSecond value of 500 gives about
@@ -988,18 +988,18 @@ namespace MarVis_Auth
         {
             try
             {
-                string DirectopryName = Application.StartupPath + "\\MarVis_Auth_CSharp_Log";
+                string DirectoryName = Application.StartupPath + "\\MarVis_Auth_CSharp_Log";
                 // Log files rotate hourly: an entry written at 14:05 on a given day goes into a
                 // file named yyyyMMdd14.txt. Failures are swallowed so that logging can never
                 // throw out of a catch block that called it.
                 string FileName = "\\" + DateTime.Now.ToString("yyyyMMddHH") + ".txt";
 
-                if (!System.IO.Directory.Exists(DirectopryName))
+                if (!System.IO.Directory.Exists(DirectoryName))
                 {
-                    System.IO.Directory.CreateDirectory(DirectopryName);
+                    System.IO.Directory.CreateDirectory(DirectoryName);
                 }
 
-                System.IO.File.AppendAllText(DirectopryName + FileName, Environment.NewLine + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + log);
+                System.IO.File.AppendAllText(DirectoryName + FileName, Environment.NewLine + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + log);
             }
             catch { }
             finally
