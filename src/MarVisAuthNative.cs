@@ -262,10 +262,10 @@ namespace MarVis_Auth
     /// </summary>
     public struct MARVIS_DEVICE_INFO
     {
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 0xd)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 13)]
         public string SerialNo;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 0xd)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 13)]
         public string Firmware;
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 7)]

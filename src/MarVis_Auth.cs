@@ -674,10 +674,6 @@ namespace MarVis_Auth
                         throw new Exception("IRM model resource not found");
                     }
                 }
-                catch (Exception )
-                {
-                    throw;
-                }
                 finally
                 {
                     resourceManager = null;
@@ -948,7 +944,7 @@ namespace MarVis_Auth
 
                     MilliSecond--;
 
-                    System.Threading.Thread.Sleep(1);
+                    Thread.Sleep(1);
 
                     // DoEvents is called here from the detection worker thread, not the UI thread.
                     Application.DoEvents();
@@ -994,12 +990,12 @@ namespace MarVis_Auth
                 // throw out of a catch block that called it.
                 string FileName = "\\" + DateTime.Now.ToString("yyyyMMddHH") + ".txt";
 
-                if (!System.IO.Directory.Exists(DirectoryName))
+                if (!Directory.Exists(DirectoryName))
                 {
-                    System.IO.Directory.CreateDirectory(DirectoryName);
+                    Directory.CreateDirectory(DirectoryName);
                 }
 
-                System.IO.File.AppendAllText(DirectoryName + FileName, Environment.NewLine + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + log);
+                File.AppendAllText(DirectoryName + FileName, Environment.NewLine + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + log);
             }
             catch { }
             finally
@@ -1054,7 +1050,7 @@ namespace MarVis_Auth
 
                 // An 8-byte pointer means a 64-bit process, so the 64-bit builds of all four
                 // libraries are written; bitness must match or the native load fails.
-                if (System.IntPtr.Size == 8)
+                if (IntPtr.Size == 8)
                 {
                     Marvis_Auth_Core_32 = "Marvis_Auth_Core_64";
                     mIRISEngine_32 = "mIRISEngine_64";
