@@ -353,7 +353,7 @@ namespace MarVis_Auth
             }
             catch (Exception ex)
             {
-                WriteLog("MarVis_Auth.AutoCapture: " + ex.ToString());
+                WriteLog("MarVis_Auth.RegisterDetectionCallback: " + ex.ToString());
                 throw new Exception(ex.ToString());
             }
             finally
